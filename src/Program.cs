@@ -31,9 +31,8 @@ namespace Pridania.PresentaidSetup {
       SetDefaultDllDirectories(LoadLibrarySearchSystem32);
       Application.EnableVisualStyles();
       Application.SetCompatibleTextRenderingDefault(false);
-      string temporary = Path.GetTempPath();
       // Fresh folder with an unpredictable name for every run.
-      string folder = Path.Combine(temporary, "presentaid-setup-" + Guid.NewGuid().ToString("N"));
+      string folder = Path.Combine(Path.GetTempPath(), "presentaid-setup-" + Guid.NewGuid().ToString("N"));
       try {
         using (SetupForm form = new SetupForm(new Uri(DownloadUrl), Path.Combine(folder, "presentaid.msi"))) {
           Application.Run(form);
