@@ -10,9 +10,9 @@ namespace Pridania.PresentaidSetup {
   /// </summary>
   static class Downloader {
 
-    /// <summary>Connection timeout of an explicitly saved proxy in milliseconds.</summary>
+    /// <summary>Connection timeout in milliseconds.</summary>
     const int ConnectTimeoutMs = 30000;
-    /// <summary>Read timeout of an explicitly saved proxy in milliseconds.</summary>
+    /// <summary>Read timeout in milliseconds.</summary>
     const int ReadTimeoutMs = 60000;
     /// <summary>First build whose Schannel supports TLS 1.3.</summary>
     const int FirstBuildWithTls13 = 20348;
